@@ -82,10 +82,7 @@ public sealed class ImageFile
 
         var block = new MemoryStream();
         block.Write(_tiff);
-        var ascii = Ascii.IsValid(text);
-        var value = (ascii ? AsciiCode : UnicodeCode)
-            .Concat(ascii ? Encoding.ASCII.GetBytes(text) : (_littleEndian ? Encoding.Unicode : Encoding.BigEndianUnicode).GetBytes(text))
-            .ToArray();
+        var value = AsciiCode.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
         var valueOffset = Align(block);
         block.Write(value);
 
