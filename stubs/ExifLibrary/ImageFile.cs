@@ -11,18 +11,24 @@ public enum ExifTag : ushort
     UserComment = 0x9286
 }
 
-public sealed class ExifEncodedString(string value)
+/// <summary>A text value led by an 8-byte character code, as the UserComment is read back.</summary>
+public sealed class ExifEncodedString(ExifTag tag, string value, Encoding encoding)
 {
+    public ExifTag Tag { get; } = tag;
     public string Value { get; } = value;
+    public Encoding Encoding { get; } = encoding;
 }
 
 public sealed class ExifPropertyCollection
 {
-    internal readonly Dictionary<ExifTag, string> Values = [];
+    // A string set by tag is written as a plain ASCII field; an ExifEncodedString with its character code.
+    internal readonly Dictionary<ExifTag, object> Values = [];
 
-    public T? Get<T>(ExifTag tag) where T : class => Values.TryGetValue(tag, out var text) ? new ExifEncodedString(text) as T : null;
+    public T? Get<T>(ExifTag tag) where T : class => Values.TryGetValue(tag, out var value) ? value as T : null;
 
     public void Set(ExifTag tag, string value) => Values[tag] = value;
+
+    public void Set(ExifEncodedString property) => Values[property.Tag] = property;
 }
 
 /// <summary>A JPEG file whose Exif APP1 segment holds a TIFF block: a header, IFD0, and the Exif IFD that IFD0's entry 0x8769 points to.</summary>
@@ -74,7 +80,7 @@ public sealed class ImageFile
     /// <summary>Writes the file with the current UserComment: the old TIFF block stays as it is, so every old offset stays valid, and a new Exif IFD with the comment is appended to it.</summary>
     public void Save(string path)
     {
-        if (!Properties.Values.TryGetValue(ExifTag.UserComment, out var text))
+        if (!Properties.Values.TryGetValue(ExifTag.UserComment, out var property))
         {
             File.WriteAllBytes(path, _file);
             return;
@@ -82,7 +88,10 @@ public sealed class ImageFile
 
         var block = new MemoryStream();
         block.Write(_tiff);
-        var value = AsciiCode.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
+        if (property is ExifEncodedString { Encoding: not ASCIIEncoding }) throw new NotSupportedException("Only an ASCII UserComment is written.");
+        var (type, value) = property is ExifEncodedString encoded
+            ? ((ushort)7, AsciiCode.Concat(Encoding.ASCII.GetBytes(encoded.Value)).ToArray())
+            : ((ushort)2, Encoding.ASCII.GetBytes((string)property + "\0"));
         var valueOffset = Align(block);
         block.Write(value);
 
@@ -90,7 +99,7 @@ public sealed class ImageFile
         var pointer = FindEntry(ifd0, ExifIfdPointer);
         var exifEntries = Entries(pointer < 0 ? 0 : ReadUInt32(_tiff, pointer + 8))
             .Where(entry => ReadUInt16(entry, 0) != (ushort)ExifTag.UserComment)
-            .Append(Entry((ushort)ExifTag.UserComment, 7, (uint)value.Length, valueOffset));
+            .Append(Entry((ushort)ExifTag.UserComment, type, (uint)value.Length, valueOffset));
         var exifOffset = WriteIfd(block, exifEntries, 0);
 
         if (pointer >= 0)
@@ -135,13 +144,13 @@ public sealed class ImageFile
         ? []
         : Enumerable.Range(0, ReadUInt16(_tiff, (int)ifd)).Select(i => _tiff[((int)ifd + 2 + 12 * i)..((int)ifd + 14 + 12 * i)]).ToList();
 
-    private string ReadComment(int entry)
+    /// <summary>Reads the UserComment as an encoded string: its first 8 bytes are taken for the character code.</summary>
+    private ExifEncodedString ReadComment(int entry)
     {
         var count = (int)ReadUInt32(_tiff, entry + 4);
         var data = _tiff.AsSpan(count <= 4 ? entry + 8 : (int)ReadUInt32(_tiff, entry + 8), count);
-        if (count < 8) return "";
         var encoding = data.StartsWith(UnicodeCode) ? (_littleEndian ? Encoding.Unicode : Encoding.BigEndianUnicode) : Encoding.ASCII;
-        return encoding.GetString(data[8..]).TrimEnd('\0');
+        return new ExifEncodedString(ExifTag.UserComment, count < 8 ? "" : encoding.GetString(data[8..]).TrimEnd('\0'), encoding);
     }
 
     /// <summary>Appends an IFD with the entries sorted by tag and returns its offset.</summary>

@@ -61,7 +61,7 @@ public sealed class LightweightFileTagService : IFileTagService
     private static void WriteJpegTag(string filePath, string tag)
     {
         var image = ImageFile.FromFile(filePath);
-        image.Properties.Set(ExifTag.UserComment, tag);
+        image.Properties.Set(new ExifEncodedString(ExifTag.UserComment, tag, Encoding.ASCII));
         // Saves over the same path the image was loaded from, so the whole file is rewritten.
         image.Save(filePath);
     }
