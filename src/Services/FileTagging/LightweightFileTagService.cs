@@ -81,7 +81,7 @@ public sealed class LightweightFileTagService : IFileTagService
         {
             // The length is read as a signed 32-bit value; a length with the top bit set comes out
             // negative.
-            var length = (int)BinaryPrimitives.ReadInt32BigEndian(header);
+            var length = BinaryPrimitives.ReadInt32BigEndian(header);
             var chunkType = header[4..];
 
             // Chunks after the first IDAT are never examined, so a tag placed later in the file is
