@@ -171,10 +171,10 @@ public sealed class LightweightFileTagService : IFileTagService
         var keywordBytes = Encoding.Latin1.GetBytes(keyword);
         var valueBytes = Encoding.Latin1.GetBytes(value);
         // E.g. keyword "comment" (7 bytes) and a 5-byte value give a data length of 13.
-        var data = keywordBytes.Length + 1 + valueBytes.Length; // keyword + null separator + value
-        Span<byte> length = stackalloc byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(length, data);
-        output.Write(length);
+        var dataLength = keywordBytes.Length + 1 + valueBytes.Length; // keyword + null separator + value
+        Span<byte> lengthBytes = stackalloc byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(lengthBytes, dataLength);
+        output.Write(lengthBytes);
 
         output.Write(TextChunkType);
         output.Write(keywordBytes);
