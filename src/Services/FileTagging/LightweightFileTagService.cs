@@ -70,10 +70,10 @@ public sealed class LightweightFileTagService : IFileTagService
     private static bool HasPngTag(string filePath, string expectedTag)
     {
         using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        Span<byte> signature = stackalloc byte[8];
+        Span<byte> signature = stackalloc byte[PngSignature.Length];
         // A short read or a different signature means the file is not treated as PNG and reads as
         // untagged.
-        if (stream.Read(signature) != 8 || !signature.SequenceEqual(PngSignature)) return false;
+        if (stream.Read(signature) != PngSignature.Length || !signature.SequenceEqual(PngSignature)) return false;
 
         Span<byte> header = stackalloc byte[8]; // 4-byte length + 4-byte chunk type
         // A partial header at end of file ends the scan.
@@ -122,8 +122,8 @@ public sealed class LightweightFileTagService : IFileTagService
         using var output = new MemoryStream(bytes.Length + 256);
 
         // The 8-byte signature is copied as-is and never checked.
-        output.Write(bytes, 0, 8);
-        var position = 8;
+        output.Write(bytes, 0, PngSignature.Length);
+        var position = PngSignature.Length;
         var inserted = false;
 
         while (position + 8 <= bytes.Length)
