@@ -36,16 +36,14 @@ public class WindowsFileCountService : IFileCountService
 
             using var process = Process.Start(psi);
 
+            long count = 0;
+            // dir's wildcard matching ignores case, unlike the Linux find count.
+            while (await process!.StandardOutput.ReadLineAsync(ct) != null)
             {
-                long count = 0;
-                // dir's wildcard matching ignores case, unlike the Linux find count.
-                while (await process!.StandardOutput.ReadLineAsync(ct) != null)
-                {
-                    count++;
-                }
-                await process.WaitForExitAsync(ct);
-                total += count;
+                count++;
             }
+            await process.WaitForExitAsync(ct);
+            total += count;
         }
 
         return total;
